@@ -30,9 +30,7 @@ namespace XmlChangeForXsltUtil
             XDocument xDocFrom = XDocument.Load(fromPath);
             ParseKeepNodeFile(keepNodesFilePath);
 
-            // Root.Elements() yields only elements, so this query is always empty and the new
-            // document starts with no nodes.
-            IEnumerable<XElement> procInstrNodes = from node in xDocFrom.Root.Elements()
+            IEnumerable<XNode> procInstrNodes = from node in xDocFrom.Nodes()
                                                    where node.NodeType == System.Xml.XmlNodeType.ProcessingInstruction
                                                    select node;
 
