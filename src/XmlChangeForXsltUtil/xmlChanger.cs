@@ -129,9 +129,7 @@ namespace XmlChangeForXsltUtil
         { //По условию в xsd, текст элемента хранится в элементе который и содержит условия
             XElement value = x;
             int start = 0;
-            // An element with no content at all yields an empty string even when the key asks for
-            // an attribute.
-            while (!value.IsEmpty)
+            while (value != null)
             {
                 string name_space = value.GetDefaultNamespace().ToString();
                 if (!string.IsNullOrEmpty(name_space))
