@@ -77,8 +77,7 @@ namespace XmlChangeForXsltUtil_v2
 
         /// <summary>
         /// Returns the trimmed, lower-cased text between the first '[' and the next ']'. "[ab]"
-        /// gives "ab", but a single character as in "[a]" gives null, because blockEnd must be
-        /// greater than blockStart after the adjustments.
+        /// gives "ab" and "[a]" gives "a"; an empty name as in "[]" gives null.
         /// </summary>
         private string FindBlockName(string strLine)
         {
@@ -90,7 +89,7 @@ namespace XmlChangeForXsltUtil_v2
             if (blockEnd == -1)
                 return null;
             blockEnd--;
-            if (blockEnd > blockStart)
+            if (blockEnd >= blockStart)
                 return strLine.Substring(blockStart, blockEnd - blockStart + 1).Trim().ToLower();
             return null;
         }
