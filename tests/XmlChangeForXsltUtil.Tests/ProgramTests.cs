@@ -201,15 +201,15 @@ namespace XmlChangeForXsltUtil.Tests
         }
 
         [Theory]
-        [InlineData("elem=\"Info\\Code\"", "deep")]
-        [InlineData("elem_attr=\"id\" elem_elem=\"Code\"", "in")]
-        [InlineData("elem_elem=\"Code\" elem_attr=\"id\"", "out")]
-        [InlineData("elem_attr=\"id\" attr=\"n\" elem_elem=\"Code\"", "out")]
-        public void FillNodes_FindsElementValuesFromTheirAnchor(string fillAttributes, string code)
+        [InlineData("elem=\"Info\\Code\"", 1, "deep")]
+        [InlineData("elem_attr=\"id\" elem_elem=\"Code\"", 2, "in")]
+        [InlineData("elem_elem=\"Code\" elem_attr=\"id\"", 2, "out")]
+        [InlineData("elem_attr=\"id\" attr=\"n\" elem_elem=\"Code\"", 3, "out")]
+        public void FillNodes_FindsElementValuesFromTheirAnchor(string fillAttributes, int resCode, string code)
         {
             var input = "<Doc><b n=\"1\"><Sub id=\"1\"><Code>in</Code></Sub><Code>out</Code><Info><Code>deep</Code></Info></b></Doc>";
 
-            var filled = Fill("[Doc]\n<Doc><b " + fillAttributes + "/></Doc>\n[Doc]\n", input, fillAttributes.Split('=').Length - 1);
+            var filled = Fill("[Doc]\n<Doc><b " + fillAttributes + "/></Doc>\n[Doc]\n", input, resCode);
 
             Assert.Equal(code, filled.Attribute("Code").Value);
         }
