@@ -185,7 +185,10 @@ namespace XmlChangeForXsltUtil
                 {
                     var enumFacet = facet as XmlSchemaEnumerationFacet;
                     // Each enumeration value maps to the text of its first documentation that has
-                    // exactly one markup node; a duplicate value makes Add throw.
+                    // exactly one markup node; a value met again keeps its first label, and a value
+                    // with no annotation keeps its code.
+                    if (enumFacet.Annotation == null)
+                        continue;
                     foreach (var item in enumFacet.Annotation.Items)
                     {
                         if (item is XmlSchemaDocumentation)
@@ -193,7 +196,7 @@ namespace XmlChangeForXsltUtil
                             var doc = item as XmlSchemaDocumentation;
                             if (doc.Markup.Length == 1)
                             {
-                                res.Add(enumFacet.Value, doc.Markup[0].InnerText);
+                                res.TryAdd(enumFacet.Value, doc.Markup[0].InnerText);
                                 break;
                             }
                         }
@@ -207,7 +210,7 @@ namespace XmlChangeForXsltUtil
             if (m_xsdKeyValueData.ContainsKey(xsdName))
                 return;
 
-            XmlTextReader xsdReader = new XmlTextReader(m_xsdData[xsdName]);
+            using XmlTextReader xsdReader = new XmlTextReader(m_xsdData[xsdName]);
             // With no resolver, includes and imports in the schema are not fetched.
             xsdReader.XmlResolver = null;
             XmlSchema schema = XmlSchema.Read(xsdReader, ValidationCallback);

@@ -46,7 +46,7 @@ namespace XmlChangeForXsltUtil
             m_inputFileName = inputFile;
 
             m_compareMap = new Dictionary<string, List<KeyValuePair<string, string>>>();
-            StreamReader reader = new StreamReader(compareFile);
+            using StreamReader reader = new StreamReader(compareFile);
             int count = Convert.ToInt32(reader.ReadLine());
             for (int i = 0; i < count; ++i)
             {
@@ -188,8 +188,10 @@ namespace XmlChangeForXsltUtil
         //x=y ret 0
         private int CompareLongLong(string first, string second)
         {
-            // Equal-length digit strings compare like numbers, but leading zeros make "007"
-            // greater than "50".
+            // Leading zeros are dropped, so "007" is less than "50"; equal-length digit strings
+            // then compare like numbers.
+            first = first.TrimStart('0');
+            second = second.TrimStart('0');
             if (first.Length < second.Length)
                 return -1; //first < second
             if (first.Length > second.Length)

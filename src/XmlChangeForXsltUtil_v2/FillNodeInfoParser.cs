@@ -165,10 +165,10 @@ namespace XmlChangeForXsltUtil_v2
                         {
                             var doc = annotationItem as XmlSchemaDocumentation;
                             // Only a documentation entry that holds a single markup node is used.
-                            // A duplicate enumeration value across the types makes Add throw.
+                            // A value met again, as when a type is reached twice, keeps its first label.
                             if (doc.Markup.Length == 1)
                             {
-                                res.Add(facet.Value, doc.Markup[0].InnerText);
+                                res.TryAdd(facet.Value, doc.Markup[0].InnerText);
                                 break;
                             }
                         }
@@ -185,7 +185,8 @@ namespace XmlChangeForXsltUtil_v2
         {
             if (m_xsdKeyValueData.ContainsKey(xsdName))
                 return;
-            XmlSchema schema = XmlSchema.Read(new XmlTextReader(m_xsdData[xsdName]) { XmlResolver = null }, ValidationCallback);
+            using var xsdReader = new XmlTextReader(m_xsdData[xsdName]) { XmlResolver = null };
+            XmlSchema schema = XmlSchema.Read(xsdReader, ValidationCallback);
             XmlSchemaSet set = new XmlSchemaSet();
             set.Add(schema);
             set.Compile();

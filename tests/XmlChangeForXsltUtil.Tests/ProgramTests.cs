@@ -10,7 +10,7 @@ namespace XmlChangeForXsltUtil.Tests
         private const string PointsInput = "<Doc ver=\"1\"><Points ver=\"2\"><Point Name=\"p1\"><Code>A1</Code></Point><Point Name=\"p2\"><Code>C3</Code></Point></Points></Doc>";
         private const string CodesXsd = "<xs:schema xmlns:xs=\"http://www.w3.org/2001/XMLSchema\"><xs:simpleType name=\"CodeType\"><xs:restriction base=\"xs:string\">"
             + "<xs:enumeration value=\"A1\"><xs:annotation><xs:documentation>Первый</xs:documentation></xs:annotation></xs:enumeration>"
-            + "<xs:enumeration value=\"C3\"/></xs:restriction></xs:simpleType></xs:schema>";
+            + "<xs:enumeration value=\"C3\"/></xs:restriction></xs:simpleType><xs:element name=\"Code\" type=\"CodeType\"/></xs:schema>";
         private const string Stylesheet = "<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\">"
             + "<xsl:template match=\"/\"><Out><xsl:value-of select=\"count(//Point)\"/>:<xsl:value-of select=\"//Point/@Name\"/></Out></xsl:template></xsl:stylesheet>";
 
