@@ -165,14 +165,14 @@ namespace XmlChangeForXsltUtil
             var xsltPath = (args.Length < 6 || string.IsNullOrEmpty(args[5])) ? string.Empty : args[5];
 
             TimeLogger logger = new TimeLogger();
-			XmlSplitter nodeKeeper = new XmlSplitter(args[3], args[4], xsltPath);
+			XmlSplitter xmlSplitter = new XmlSplitter(args[3], args[4], xsltPath);
 			logger.ShowInfo("split data");
-			if (nodeKeeper.CanProcess())
+			if (xmlSplitter.CanProcess())
 			{
 				logger.Reset();
-				nodeKeeper.SplitInfo(args[1]);
+				xmlSplitter.SplitInfo(args[1]);
 				logger.ShowInfo("fill data");
-				nodeKeeper.Save(args[2]);
+				xmlSplitter.Save(args[2]);
 				logger.ShowInfo("save");
 			}
 			return 0;
@@ -187,10 +187,10 @@ namespace XmlChangeForXsltUtil
             if (string.IsNullOrEmpty(args[2]))
                 throw new XsltOperationException("Не задана папка с файлами", EResCode.InvalidParams2);
 
-			NodeFiller nodeKeeper = new NodeFiller(args[2]);
-			if (nodeKeeper.CanProcess())
+			NodeFiller nodeFiller = new NodeFiller(args[2]);
+			if (nodeFiller.CanProcess())
 			{
-				if (nodeKeeper.IsPresentInfo(args[1]))
+				if (nodeFiller.IsPresentInfo(args[1]))
 					return 0;
 			}
 			// Exit code 0 means at least one node has fill data; -99 means none was found or no
@@ -210,18 +210,18 @@ namespace XmlChangeForXsltUtil
                 throw new XsltOperationException("Не задана папка с файлами", EResCode.InvalidParams3);
 
 			TimeLogger logger = new TimeLogger();
-			NodeFiller nodeKeeper = new NodeFiller(args[3]);
+			NodeFiller nodeFiller = new NodeFiller(args[3]);
 			logger.ShowInfo("parce format");
-			if (nodeKeeper.CanProcess())
+			if (nodeFiller.CanProcess())
 			{
 				logger.Reset();
-				nodeKeeper.FillInfo(args[1]);
+				nodeFiller.FillInfo(args[1]);
 				logger.ShowInfo("fill data");
-				nodeKeeper.Save(args[2]);
+				nodeFiller.Save(args[2]);
 				logger.ShowInfo("save");
 				// On success the exit code is the largest number of fill entries for a single
 				// node, not 0.
-				return nodeKeeper.GetMaxElemCount();
+				return nodeFiller.GetMaxElemCount();
 			}
 			return 0;
 		}
