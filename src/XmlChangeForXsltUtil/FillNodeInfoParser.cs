@@ -84,7 +84,7 @@ namespace XmlChangeForXsltUtil
                                 // Only the first child with a matching name is used, and its text
                                 // becomes an attribute, translated through the XSD when one is
                                 // given.
-                                newElement.Add(new XAttribute(el.Name.LocalName, ValueThrowXsd(fillInfo.Xsd, el.Value)));
+                                newElement.Add(new XAttribute(el.Name.LocalName, ValueThroughXsd(fillInfo.Xsd, el.Value)));
                                 break;
                             }
                         }
@@ -109,7 +109,7 @@ namespace XmlChangeForXsltUtil
                         {
                             if (Helper.EqualNames(fillInfo.ParamName, el.Name.LocalName.ToString()))
                             {
-                                newElement.Add(new XAttribute(el.Name.LocalName, ValueThrowXsd(fillInfo.Xsd, el.Value)));
+                                newElement.Add(new XAttribute(el.Name.LocalName, ValueThroughXsd(fillInfo.Xsd, el.Value)));
                                 if (childElement == null)
                                     childElement = el;
                                 break;
@@ -226,7 +226,7 @@ namespace XmlChangeForXsltUtil
             m_xsdKeyValueData.Add(xsdName, res);
         }
 
-        private string ValueThrowXsd(string xsdName, string value)
+        private string ValueThroughXsd(string xsdName, string value)
         {
             // An empty or unknown XSD name leaves the value as it is, and so does a value with no
             // enumeration label.
@@ -244,7 +244,7 @@ namespace XmlChangeForXsltUtil
             {
                 // The attribute is copied under its local name only, so any namespace is dropped.
                 if (Helper.EqualNames(fillInfo.ParamName, attr.Name.LocalName.ToString()))
-                    return new XAttribute(attr.Name.LocalName, ValueThrowXsd(fillInfo.Xsd, attr.Value));
+                    return new XAttribute(attr.Name.LocalName, ValueThroughXsd(fillInfo.Xsd, attr.Value));
             }
             return null;
         }

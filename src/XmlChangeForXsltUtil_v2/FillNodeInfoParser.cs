@@ -59,7 +59,7 @@ namespace XmlChangeForXsltUtil_v2
                         curElemForElemAttr = null;
                         var elemInfo = FindChild(fillInfo.ParamName.Split('\\'), element);
                         if (elemInfo != null)
-                            res.Add(new XAttribute(elemInfo.Name.LocalName, ValueThrowXsd(fillInfo.Xsd, elemInfo.Value)));
+                            res.Add(new XAttribute(elemInfo.Name.LocalName, ValueThroughXsd(fillInfo.Xsd, elemInfo.Value)));
                         break;
                     case FillInfo.EParamType.ElemAttrType:
                         var curElemForFindAttr = curElemForElemAttr == null ? element : curElemForElemAttr;
@@ -83,7 +83,7 @@ namespace XmlChangeForXsltUtil_v2
                         var elemElemInfo = FindChild(fillInfo.ParamName.Split('\\'), curElement);
                         if (elemElemInfo != null)
                         {
-                            res.Add(new XAttribute(elemElemInfo.Name.LocalName, ValueThrowXsd(fillInfo.Xsd, elemElemInfo.Value)));
+                            res.Add(new XAttribute(elemElemInfo.Name.LocalName, ValueThroughXsd(fillInfo.Xsd, elemElemInfo.Value)));
                             // Only the first elem_elem match becomes the anchor, and later matches
                             // do not move it.
                             if (curElemForElemAttr == null)
@@ -202,7 +202,7 @@ namespace XmlChangeForXsltUtil_v2
         /// Returns the value unchanged when no schema is named, the schema is not in the folder, or
         /// the value has no description.
         /// </summary>
-        private string ValueThrowXsd(string xsdName, string value)
+        private string ValueThroughXsd(string xsdName, string value)
         {
             if (string.IsNullOrEmpty(xsdName) || !m_xsdData.ContainsKey(xsdName))
                 return value;
@@ -220,7 +220,7 @@ namespace XmlChangeForXsltUtil_v2
             foreach (XAttribute attr in element.Attributes())
             {
                 if (Helper.EqualNames(fillInfo.ParamName, attr.Name.LocalName.ToString()))
-                    return new XAttribute(attr.Name.LocalName, ValueThrowXsd(fillInfo.Xsd, attr.Value));
+                    return new XAttribute(attr.Name.LocalName, ValueThroughXsd(fillInfo.Xsd, attr.Value));
             }
             return null;
         }
