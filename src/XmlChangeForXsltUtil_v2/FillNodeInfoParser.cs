@@ -71,9 +71,8 @@ namespace XmlChangeForXsltUtil_v2
                             if (elemAttrInfo != null)
                             {
                                 res.Add(elemAttrInfo);
-                                if (curElemForElemAttr != null)
-                                    break;
-                                curElemForElemAttr = elemForElemAttr;
+                                if (curElemForElemAttr == null)
+                                    curElemForElemAttr = elemForElemAttr;
                                 break;
                             }
                         }
