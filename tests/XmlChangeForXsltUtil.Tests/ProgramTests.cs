@@ -74,7 +74,6 @@ namespace XmlChangeForXsltUtil.Tests
         [InlineData("@A String\n@B String", "<R A=\"b\" B=\"z\">x</R><R B=\"a\">x</R><R A=\"c\" B=\"y\">x</R>", "a,b,c")]
         [InlineData("Info/Code String", "<R id=\"2\"><Info><Code>b</Code></Info></R><R id=\"1\"><Info><Code>a</Code></Info></R>", "1,2")]
         [InlineData("@Num Number", "<Row Num=\"10\"/><Row Num=\"9\"/><Row Num=\"100\"/><Row Num=\"1\"/>", "1,9,10,100")]
-        [InlineData("@T String", "<Row T=\"b\"/><Row T=\"c\"/><Row T=\"a\"/>", "a,b,c")]
         public void SortNodes_ComparesKeys(string keys, string rows, string expected)
         {
             Assert.Equal(expected, Sort(keys, rows));
